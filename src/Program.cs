@@ -142,10 +142,12 @@ namespace TFSremover {
       }
 
       public void Delete() {
-        // An entry with no value name stands for the whole key, so the subtree is removed. Passing
-        // false means a key that is already gone does not throw.
+        // An entry with no value name stands for the key's default value, the one Exists checks, so
+        // only that value is removed and the key's other values and subkeys stay.
         if (string.IsNullOrEmpty(Name)) {
-          GetRootKey().DeleteSubKeyTree(Key, throwOnMissingSubKey: false);
+          using (var k = GetRootKey().OpenSubKey(Key, writable: true)) {
+            k?.DeleteValue("", throwOnMissingValue: false);
+          }
           return;
         }
 

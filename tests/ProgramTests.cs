@@ -114,6 +114,7 @@ namespace TFSremover.Tests {
       }
       using (var whole = Registry.CurrentUser.CreateSubKey(key + @"\Whole")) {
         whole.SetValue("", "d");
+        whole.SetValue("Other", "o");
         whole.CreateSubKey("Sub").SetValue("z", "1");
       }
       Registry.CurrentUser.CreateSubKey(key + @"\Keep").SetValue("k", "x");
@@ -123,7 +124,10 @@ namespace TFSremover.Tests {
       using (var version = Registry.CurrentUser.OpenSubKey(key + @"\10.0.0.0")) {
         Assert.Equal(new[] { "Sibling" }, version.GetValueNames());
       }
-      Assert.Null(Registry.CurrentUser.OpenSubKey(key + @"\Whole"));
+      using (var whole = Registry.CurrentUser.OpenSubKey(key + @"\Whole")) {
+        Assert.Equal(new[] { "Other" }, whole.GetValueNames());
+        Assert.Equal(1, whole.SubKeyCount);
+      }
       Assert.Equal("x", Registry.GetValue(@"HKEY_CURRENT_USER\" + key + @"\Keep", "k", null));
       Assert.Equal(
         new[] { "HKEY_CLASSES_ROOT", "HKEY_LOCAL_MACHINE", "HKEY_USERS", "HKEY_CURRENT_USER" }.Select(r => r + @"\" + key + @"\absent"),
