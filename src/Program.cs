@@ -177,35 +177,35 @@ namespace TFSremover {
 
       // A component counts as owned by the client only if TeamExplorer_enu is its sole feature.
       // Any feature→component link read from FeatureComponents increments Features.Count.
-      var singleFileComponents = team.Components.Where(c => c.Features.Count == 1).ToList();
-      var multiFileComponents = team.Components.Where(c => c.Features.Count > 1).ToList();
+      var selectedComponents = team.Components.Where(c => c.Features.Count == 1).ToList();
+      var sharedComponents = team.Components.Where(c => c.Features.Count > 1).ToList();
 
       // A shared component is also taken if any of its file names contains "TeamFoundation",
       // ignoring case. Other shared components are left alone.
-      var multiTfComponents = multiFileComponents.Where(c => c.Files.Any(i => i.Name.IndexOf("TeamFoundation", StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
-      singleFileComponents.AddRange(multiTfComponents);
+      var sharedTeamFoundationComponents = sharedComponents.Where(c => c.Files.Any(i => i.Name.IndexOf("TeamFoundation", StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
+      selectedComponents.AddRange(sharedTeamFoundationComponents);
 
-      var regEntries = singleFileComponents.SelectMany(c => c.RegistryEntries, (c, r) => r).ToList();
+      var regEntries = selectedComponents.SelectMany(c => c.RegistryEntries, (c, r) => r).ToList();
       // This list holds the entries that are already absent. They are written out for the record,
       // and the deletion step later skips exactly these.
-      var regToDelete = regEntries.Where(r => !r.Exists()).ToList();
-      System.IO.File.WriteAllLines("entries.txt", regToDelete.Select(i => i.FullPath));
+      var absentRegEntries = regEntries.Where(r => !r.Exists()).ToList();
+      System.IO.File.WriteAllLines("entries.txt", absentRegEntries.Select(i => i.FullPath));
 
       // The existence checks run before any deletion, so files.txt reflects the state before this
       // run removed anything.
-      var allFiles = singleFileComponents.SelectMany(c => c.Files, (c, f) => f).ToList();
-      var filesToDelete = allFiles.Where(f => !f.Exists()).ToList();
-      System.IO.File.WriteAllLines("files.txt", filesToDelete.Select(i => i.FullPath));
+      var allFiles = selectedComponents.SelectMany(c => c.Files, (c, f) => f).ToList();
+      var absentFiles = allFiles.Where(f => !f.Exists()).ToList();
+      System.IO.File.WriteAllLines("files.txt", absentFiles.Select(i => i.FullPath));
 
       // Except compares by reference, because File does not override Equals. Only the instances
       // that were found present get deleted. Except also drops duplicates, so no file is deleted
       // twice.
-      foreach (var del in allFiles.Except(filesToDelete)) {
-        del.Delete();
+      foreach (var file in allFiles.Except(absentFiles)) {
+        file.Delete();
       }
 
-      foreach (var del in regEntries.Except(regToDelete)) {
-        del.Delete();
+      foreach (var entry in regEntries.Except(absentRegEntries)) {
+        entry.Delete();
       }
     }
 
