@@ -94,8 +94,7 @@ namespace TFSremover {
       public int Root;
 
       public bool Exists() {
-        var root = GetRootKey();
-        using (var k = root.OpenSubKey(Key)) {
+        using (var k = GetRootKey().OpenSubKey(Key)) {
           // An empty Name reads the key's default value.
           return k != null && k.GetValue(Name) != null;
         }
@@ -124,19 +123,18 @@ namespace TFSremover {
 
       public string FullPath {
         get {
-          var key = Key;
           switch (Root) {
             case 0:
-              return "HKEY_CLASSES_ROOT\\" + key;
+              return "HKEY_CLASSES_ROOT\\" + Key;
 
             case 2:
-              return "HKEY_LOCAL_MACHINE\\" + key;
+              return "HKEY_LOCAL_MACHINE\\" + Key;
 
             case 3:
-              return "HKEY_USERS\\" + key;
+              return "HKEY_USERS\\" + Key;
 
             default:
-              return "HKEY_CURRENT_USER\\" + key;
+              return "HKEY_CURRENT_USER\\" + Key;
           }
         }
       }
@@ -151,8 +149,7 @@ namespace TFSremover {
           return;
         }
 
-        var root = GetRootKey();
-        using (var k = root.OpenSubKey(Key, writable: true)) {
+        using (var k = GetRootKey().OpenSubKey(Key, writable: true)) {
           if (k == null) {
             return;
           }
