@@ -237,14 +237,14 @@ namespace TFSremover {
       return dictionary;
     }
 
-    private static string FormatVar(string p) {
-      if (p == null) {
-        return p;
+    private static string FormatVar(string value) {
+      if (value == null) {
+        return value;
       }
 
       // This placeholder is replaced with a fixed version string so that keys match the installed
       // registry paths.
-      return p.Replace("[VSAssemblyVersion]", "10.0.0.0");
+      return value.Replace("[VSAssemblyVersion]", "10.0.0.0");
     }
 
     static Dictionary<string, Directory> ReadDirectories(XElement msi) {
@@ -393,13 +393,13 @@ namespace TFSremover {
     /// Installer names may be stored as "short|long". In that case the part after the bar is used,
     /// so "PROGRA~1|Program Files" gives "Program Files". A name without a bar is returned as is.
     /// </summary>
-    public static string LongName(this string path) {
-      var index = path.IndexOf('|');
+    public static string LongName(this string name) {
+      var index = name.IndexOf('|');
       if (index >= 0) {
-        return path.Substring(index + 1);
+        return name.Substring(index + 1);
       }
 
-      return path;
+      return name;
     }
   }
 }
